@@ -254,7 +254,9 @@ namespace SiteReader
 
 		private void menuFileExit_Click(object sender, System.EventArgs e)
 		{
-			Application.Exit();
+			// Closing the main form ends Application.Run; Mono's Application.Exit skips OnClosed,
+			// which saves the list.
+			this.Close();
 		}
 
 		private void si_SiteInfoUpdated(object sender, EventArgs e)

@@ -381,6 +381,25 @@ namespace SiteReader {
 			}
 		}
 		#endregion
+		/// <summary>
+		/// Opens the browser once and joins its events, then shows it at the stored URL, the last
+		/// page viewed.
+		/// </summary>
+		public void StartBrowser(){
+			if(m_IExplorer == null){
+				m_IExplorer = new InternetExplorer();
+				m_IExplorer.NavigateComplete2 += new DWebBrowserEvents2_NavigateComplete2EventHandler(m_IExplorer_NavigateComplete2);
+				m_IExplorer.OnQuit += new DWebBrowserEvents2_OnQuitEventHandler(m_IExplorer_OnQuit);
+				m_webBrowser = (IWebBrowserApp)m_IExplorer;
+			}
+			m_webBrowser.Visible = true;
+			object o = null;
+			m_webBrowser.Navigate(this._url, ref o, ref o, ref o, ref o);
+		}
+		private void m_IExplorer_OnQuit() {
+			m_IExplorer = null;
+			m_webBrowser = null;
+		}
 		private void m_IExplorer_NavigateComplete2(System.Object pDisp, ref System.Object URL) {
 
 			Uri currentSite = new Uri(URL.ToString());
