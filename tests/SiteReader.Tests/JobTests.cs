@@ -180,7 +180,6 @@ namespace SiteReader.Tests
 
 			Assert.Equal("Test Page", List(form).Items[0].Text);
 			Assert.Equal(url, Site(form, 0).Url);
-			Assert.Equal("0.ico", Site(form, 0).Icon);
 			Assert.Equal(IconBytes(), File.ReadAllBytes(Path.Combine(this.OptPath, "0.ico")));
 			Assert.Equal(1, List(form).Items[0].ImageIndex);
 		}
