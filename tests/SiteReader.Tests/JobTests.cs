@@ -276,8 +276,8 @@ namespace SiteReader.Tests
 		public void FileExit_ClosesTheProgramAndSavesTheList()
 		{
 			this.WriteSites("<WebSite ID=\"0\" URL=\"http://a.test/\" Description=\"A\" />");
-			// Run as Main runs it, on a thread of its own, so the quit that Exit posts ends only
-			// this loop.
+			// Run as Main runs it, on a thread of its own, so the quit that closing the main form
+			// posts ends only this loop.
 			Thread program = new Thread(() => {
 				Form1 form = new Form1();
 				System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
