@@ -332,12 +332,16 @@ namespace SiteReader
 			ListViewItem lvi = siteList.Items[e.Item];
 			SiteInfo si = lvi.Tag as SiteInfo;
 
-			// A cancelled edit gives a null label and an empty one would blank the entry; in both
+			// A cancelled edit gives a null label and an empty one is cancelled here; in both
 			// cases the old description is kept and nothing is saved.
 			if (e.Label != null && e.Label != "")
 			{
 				si.Description = e.Label;
 				sri.SaveSiteList();
+			}
+			else
+			{
+				e.CancelEdit = true;
 			}
 
 			siteList.LabelEdit = false;

@@ -74,10 +74,9 @@ namespace SiteReader {
 			// 1.
 			SiteInfo si = new SiteInfo(this._nextId.ToString(),Description,Url,DateTime.Now.ToShortDateString(),"0");
 			this._nextId++;
-			// This check saves the list before Add runs, so the new site reaches the file only on
-			// a later SaveSiteList call.
-			this.checkSiteForIconAndTitle(si);
+			// The site is added before the check, whose save then writes it with its icon and title.
 			_sites.Add(si);
+			this.checkSiteForIconAndTitle(si);
 			this.OnSiteAddedToList(si);
 		}
 		/// <summary>
@@ -118,6 +117,7 @@ namespace SiteReader {
 				while( ( b = inStream.ReadByte() ) != -1 ){
 					ms.WriteByte((byte)b);
 				}
+				httpResponse.Close();
 				// Bytes above 127 decode as '?', which leaves the ASCII tags the patterns look for
 				// intact.
 				string html = System.Text.Encoding.ASCII.GetString(ms.ToArray());
@@ -166,6 +166,7 @@ namespace SiteReader {
 				System.Windows.Forms.MessageBox.Show("EX:" + e);
 			}finally{
 				p.Hide();
+				p.Dispose();
 			}
 			this.SaveSiteList();;
 		}
@@ -225,12 +226,16 @@ namespace SiteReader {
 				while( ( b = inStream.ReadByte() ) != -1 ){
 					ms.WriteByte((byte)b);
 				}
+				httpResponse.Close();
 				byte[] icondata = ms.ToArray();
 				// FileMode.Create overwrites an existing icon; errors go to the caller's per-match
 				// catch.
 				FileStream outFile = new FileStream(Path.Combine(this._optPath,String.Format("{0}.ico",id)), FileMode.Create);
-				outFile.Write(icondata,0,icondata.Length);
-				outFile.Close();
+				try{
+					outFile.Write(icondata,0,icondata.Length);
+				}finally{
+					outFile.Close();
+				}
 
 					
 		}
@@ -295,7 +300,7 @@ namespace SiteReader {
 							// The last "URL=" line wins; with none, url stays "" and the site
 							// check reports the failure.
 							if(s.StartsWith("URL=")){
-								url = s.Substring(4);
+								url = s.Substring(4).Trim();
 							}
 						}
 						System.Windows.Forms.DialogResult r = System.Windows.Forms.MessageBox.Show(String.Format("Do you wish to add this URL?\n{0}\n{1}",Description,url),"Confirm Add", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);

@@ -182,6 +182,7 @@ namespace SiteReader.Tests
 			Assert.Equal(url, Site(form, 0).Url);
 			Assert.Equal(IconBytes(), File.ReadAllBytes(Path.Combine(this.OptPath, "0.ico")));
 			Assert.Equal(1, List(form).Items[0].ImageIndex);
+			Assert.Contains("URL=\"" + url + "\" Description=\"Test Page\"", File.ReadAllText(this.SitesFile));
 		}
 
 		[Fact]
@@ -190,7 +191,7 @@ namespace SiteReader.Tests
 			Form1 form = this.Start();
 			string url = this.Serve(IconBytes());
 			string shortcut = Path.Combine(this._dir, "News.url");
-			File.WriteAllText(shortcut, "[InternetShortcut]\nURL=http://old.test/\nURL=" + url + "\n");
+			File.WriteAllText(shortcut, "[InternetShortcut]\r\nURL=http://old.test/\r\nURL=" + url + "\r\n");
 
 			this.Answer("Yes", "Yes");
 			Raise(List(form), "OnDragDrop", Drop(DataFormats.FileDrop, new[] { shortcut }));
