@@ -27,7 +27,7 @@ namespace SiteReader
 		private int updateCount = 0;
 		private System.Windows.Forms.ImageList siteImages;
 		private string siteFileName = null;
-		private System.Windows.Forms.MenuItem menuItem2;
+		private System.Windows.Forms.MenuItem menuHelp;
 		private System.Windows.Forms.MenuItem menuHelpAbout;
 		private System.Windows.Forms.MenuItem menuHelpHowDoI;
 		private string optPath = "";
@@ -132,7 +132,7 @@ namespace SiteReader
 			this.mainMenu1 = new System.Windows.Forms.MainMenu();
 			this.menuFile = new System.Windows.Forms.MenuItem();
 			this.menuFileExit = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.menuHelp = new System.Windows.Forms.MenuItem();
 			this.menuHelpAbout = new System.Windows.Forms.MenuItem();
 			this.menuHelpHowDoI = new System.Windows.Forms.MenuItem();
 			this.SuspendLayout();
@@ -184,7 +184,7 @@ namespace SiteReader
 			// 
 			this.mainMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					  this.menuFile,
-																					  this.menuItem2});
+																					  this.menuHelp});
 			// 
 			// menuFile
 			// 
@@ -199,13 +199,13 @@ namespace SiteReader
 			this.menuFileExit.Text = "E&xit";
 			this.menuFileExit.Click += new System.EventHandler(this.menuFileExit_Click);
 			// 
-			// menuItem2
+			// menuHelp
 			// 
-			this.menuItem2.Index = 1;
-			this.menuItem2.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuHelp.Index = 1;
+			this.menuHelp.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					  this.menuHelpHowDoI,
 																					  this.menuHelpAbout});
-			this.menuItem2.Text = "&Help";
+			this.menuHelp.Text = "&Help";
 			// 
 			// menuHelpAbout
 			// 
