@@ -246,7 +246,6 @@ namespace SiteReader
 
 		private void siteList_ItemActivate(object sender, System.EventArgs e)
 		{
-			ListViewItem lve = siteList.FocusedItem;
 			SiteInfo si = siteList.FocusedItem.Tag as SiteInfo;
 
 			si.StartBrowser();

@@ -168,7 +168,7 @@ namespace SiteReader {
 				p.Hide();
 				p.Dispose();
 			}
-			this.SaveSiteList();;
+			this.SaveSiteList();
 		}
 		/// <summary>
 		/// Rewrites the whole file each time; LastViewed is written with the current culture and
@@ -202,7 +202,7 @@ namespace SiteReader {
 				if(si.Icon != null){
 					ele2a = xmldoc.CreateAttribute("Icon");
 					ele2a.Value = si.Icon;
-					ele2.Attributes.Append(ele2a);;
+					ele2.Attributes.Append(ele2a);
 				}
 				ele.AppendChild(ele2);
 			}
@@ -272,7 +272,7 @@ namespace SiteReader {
 				if(fmt == "UniformResourceLocator"){
 					MemoryStream ms = e.Data.GetData(fmt) as MemoryStream;
 					byte[] buf = new byte[ms.Length];
-					ms.Read(buf,0,(int)buf.Length);
+					ms.Read(buf,0,buf.Length);
 					string url = System.Text.Encoding.ASCII.GetString(buf).Trim();
 					int zzz = url.IndexOf("\0");
 					if(zzz != -1){
@@ -395,7 +395,7 @@ namespace SiteReader {
 				m_IExplorer = new InternetExplorer();
 				m_IExplorer.NavigateComplete2 += new DWebBrowserEvents2_NavigateComplete2EventHandler(m_IExplorer_NavigateComplete2);
 				m_IExplorer.OnQuit += new DWebBrowserEvents2_OnQuitEventHandler(m_IExplorer_OnQuit);
-				m_webBrowser = (IWebBrowserApp)m_IExplorer;
+				m_webBrowser = m_IExplorer;
 			}
 			m_webBrowser.Visible = true;
 			object o = null;
