@@ -274,9 +274,9 @@ namespace SiteReader {
 					byte[] buf = new byte[ms.Length];
 					ms.Read(buf,0,buf.Length);
 					string url = System.Text.Encoding.ASCII.GetString(buf).Trim();
-					int zzz = url.IndexOf("\0");
-					if(zzz != -1){
-						url = url.Substring(0,url.IndexOf("\0"));
+					int nullIndex = url.IndexOf("\0");
+					if(nullIndex != -1){
+						url = url.Substring(0,nullIndex);
 					}
 					
 					System.Windows.Forms.DialogResult r = System.Windows.Forms.MessageBox.Show(String.Format("Do you wish to add this URL?\n{0}",url),"Confirm Add", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
