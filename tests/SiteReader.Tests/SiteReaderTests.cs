@@ -19,7 +19,7 @@ namespace SiteReader.Tests
 	/// Each test builds Form1 with its application-data folder in a new temp folder and reaches its
 	/// handlers through the list view's events, as a user's keys, clicks and drops do.
 	/// </summary>
-	public class JobTests : IDisposable
+	public class SiteReaderTests : IDisposable
 	{
 		private string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		private List<Form> _forms = new List<Form>();
@@ -29,7 +29,7 @@ namespace SiteReader.Tests
 		private string OptPath { get { return Path.Combine(this._dir, "SiteReader"); } }
 		private string SitesFile { get { return Path.Combine(this.OptPath, "sites.xml"); } }
 
-		public JobTests()
+		public SiteReaderTests()
 		{
 			Directory.CreateDirectory(this.OptPath);
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", this._dir);
